@@ -168,15 +168,15 @@ namespace StandInAppServer
             {
                 MethodInfo op = Operations[request.Headers.Action];
                 ParameterInfo[] parameters = op.GetParameters();
+                ParameterInfo[] inputs = parameters.Where(p => !p.IsOut).ToArray();
                 object[] args = new object[parameters.Length];
                 using (XmlDictionaryReader body = request.GetReaderAtBodyContents())
                 {
                     body.ReadStartElement(op.Name, Ns);
-                    foreach (ParameterInfo p in parameters.Where(p => !p.IsOut))
+                    foreach (ParameterInfo p in inputs)
                         args[p.Position] = Serializer(p.ParameterType, p.Name).ReadObject(body);
                 }
-                var sent = parameters.Where(p => !p.IsOut).Select(p => Session.Show(args[p.Position]));
-                Console.WriteLine(op.Name + "(" + string.Join(", ", sent) + ")");
+                Console.WriteLine(op.Name + "(" + string.Join(", ", inputs.Select(p => Session.Show(args[p.Position]))) + ")");
                 if (!session.LoggedIn && op.Name != nameof(IKNmPcmanWCF.ProgramLogin))
                     throw new InvalidOperationException("Sesion no iniciada: ejecute ProgramLogin");
                 object result = op.Invoke(session, args);

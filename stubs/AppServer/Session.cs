@@ -33,10 +33,11 @@ namespace StandInAppServer
 
         Provider Find(string name)
         {
+            name = name ?? "";
             lock (server.Providers)
             {
-                if (!server.Providers.TryGetValue(name ?? "", out Provider provider))
-                    server.Providers[name ?? ""] = provider = new Provider();
+                if (!server.Providers.TryGetValue(name, out Provider provider))
+                    server.Providers[name] = provider = new Provider();
                 return provider;
             }
         }
