@@ -58,20 +58,22 @@ namespace KNmPcmanBD
         private void InicializaServer()
         {
             Set_Appserver(g_valueA, g_valueB);
-            // Only a login result of 1 is treated as a refusal. It surfaces the server's error
-            // text to COM.
-            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            // A login result of 1 is a refusal, and data of 0 a login lost to a connection failure
+            // or timeout. Either surfaces the error text to COM.
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
             {
                 throw new COMException(g_Txterror);
             }
         }
 
         /// <summary>
-        /// Replaces any existing channel without closing it, and stores the values for later
+        /// Aborts any existing channel before replacing it, and stores the values for later
         /// reconnects.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
+            if (com != null)
+                ((IClientChannel)com).Abort();
             g_valueA = valueA;
             g_valueB = valueB;
             com = new ServiceWrapper<IKNmPcmanWCF>(valueA, valueB).Channel;
@@ -126,19 +128,10 @@ namespace KNmPcmanBD
                     return vdata;
                 }
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
-                InicializaServer();
-                vdata = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (vdata == null)
-                {
-                    return DBNull.Value;
-                  
-                }
-                else
-                {
-                    return vdata;
-                }
+                // The server may already have applied the delta, so a timeout is not retried.
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
@@ -567,8 +560,9 @@ namespace KNmPcmanBD
         #endregion
 
         /// <summary>
-        /// Reconnects and retries once on a lost connection or a timeout. The retry casts pDataIN
-        /// again because vData is not definitely assigned inside the catch.
+        /// Reconnects and retries once on a lost connection. A timeout is not retried, since the
+        /// server may already have run the statement. The retry casts pDataIN again because vData
+        /// is not definitely assigned inside the catch.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -593,13 +587,9 @@ namespace KNmPcmanBD
                 pDataOUT = paDataOUT;
                 return pRespuesta;
             }
-            catch (TimeoutException)
+            catch (TimeoutException te)
             {
-                InicializaServer();
-                object[] paDataIN = (object[])pDataIN;
-                int pRespuesta = com.EjecutarSQL(paDataIN, out paDataOUT, out pStError);
-                pDataOUT = paDataOUT;
-                return pRespuesta;
+                throw new COMException(te.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {

@@ -1,5 +1,9 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
 using KNmPcmanBD;
 using StandInAppServer;
 using Xunit;
@@ -171,6 +175,19 @@ namespace KNmPcmanBD.Tests
             Restart();
             Assert.Equal(0, client.EjecutarSQL(new object[] { "select 1" }, out object rows, out _));
             Assert.Equal(new object[] { "select 1" }, rows);
+        }
+
+        [Fact]
+        public void AS_ApplyUpdates_TimedOut_IsNotSentAgain()
+        {
+            var channel = (IContextChannel)typeof(KNmPcman).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+            channel.OperationTimeout = TimeSpan.FromSeconds(1);
+            var held = new ManualResetEventSlim();
+            // The server takes the update only after the client has timed out.
+            var busy = Task.Run(() => { lock (server.Providers) { held.Set(); Thread.Sleep(2000); } });
+            held.Wait();
+            Assert.Equal("System.TimeoutException" + Inactividad, Assert.Throws<COMException>(() => client.AS_ApplyUpdates("Clientes", new object[] { "a" }, 0, out _, ref ownerData)).Message);
+            busy.Wait();
         }
 
         [Fact]
