@@ -155,9 +155,7 @@ namespace KNmPcmanBD
                 Params = "";
 
             object[] oParams;
-            // DBNull was already replaced above, so in practice only the object[] test decides
-            // this branch.
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
             {
                 oParams = (object[])Params;
             }
@@ -369,13 +367,13 @@ namespace KNmPcmanBD
             {
                 // Connection failures do not throw here. The caller gets 0, the exception text in
                 // p_txtError, and p_data_out set to the integer 0 instead of an array.
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = ce.Message;
                 return 0;
             }
             catch (TimeoutException te)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = te.Message;
                 return 0;
             }
@@ -510,10 +508,8 @@ namespace KNmPcmanBD
         {
             try
             {
-        object[] paDataIN = (object[])pDataIN;
-
-                int vRespuesta = com.GenerarRMT(paDataIN);
-                return vRespuesta;
+                object[] paDataIN = (object[])pDataIN;
+                return com.GenerarRMT(paDataIN);
             }
             catch (FaultException f)
             {
