@@ -36,7 +36,7 @@ namespace KNmPcmanBD.Tests
         }
     }
 
-    public class JobTests : ServerTest
+    public class CallTests : ServerTest
     {
         [Fact]
         public void ProgramLogin_LogsIn()
